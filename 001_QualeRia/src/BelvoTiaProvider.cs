@@ -334,9 +334,9 @@ namespace QualeRia
                     uint previewLenAt20 = BitConverter.ToUInt32(b, OFF_PREVIEW_LEN);
 
                     // For 100x50 pixels bmpBytes is 15000, so the buffer needs at least 15038
-                    // bytes and the length field must be 0 or at least 14936.
+                    // bytes and the length field must be 0 or lie between 14936 and 15064.
                     bool okFirst = (OFF_DATA + bmpBytes <= b.Length) &&
-                        (previewLenAt20 == 0 || !((long)(previewLenAt20 + 64) < bmpBytes));
+                        (previewLenAt20 == 0 || ((long)previewLenAt20 + 64 >= bmpBytes && previewLenAt20 <= bmpBytes + 64));
                     if (okFirst)
                     { kind = KIND_RAW24; return off; }
 
