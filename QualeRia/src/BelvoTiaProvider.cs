@@ -328,21 +328,21 @@ namespace QualeRia
                     int stride24 = (wFromHdr * 3 + 3) & ~3;
                     // Each 24bpp row is padded to 4 bytes, e.g. width 101 gives 303 rounded up to
                     // 304.
-                    long bmpBytes = (long)stride24 * (long)hFromHdr;
+                    long raw24Bytes = (long)stride24 * (long)hFromHdr;
                     int stride32 = wFromHdr * 4;
-                    long dibBytes = (long)stride32 * (long)hFromHdr;
-                    uint previewLenAt20 = BitConverter.ToUInt32(b, OFF_PREVIEW_LEN);
+                    long raw32Bytes = (long)stride32 * (long)hFromHdr;
+                    uint previewLen = BitConverter.ToUInt32(b, OFF_PREVIEW_LEN);
 
-                    // For 100x50 pixels bmpBytes is 15000, so the buffer needs at least 15038
+                    // For 100x50 pixels raw24Bytes is 15000, so the buffer needs at least 15038
                     // bytes and the length field must be 0 or lie between 14936 and 15064.
-                    bool okFirst = (OFF_DATA + bmpBytes <= b.Length) &&
-                        (previewLenAt20 == 0 || ((long)previewLenAt20 + 64 >= bmpBytes && previewLenAt20 <= bmpBytes + 64));
-                    if (okFirst)
+                    bool fitsRaw24 = (OFF_DATA + raw24Bytes <= b.Length) &&
+                        (previewLen == 0 || ((long)previewLen + 64 >= raw24Bytes && previewLen <= raw24Bytes + 64));
+                    if (fitsRaw24)
                     { kind = KIND_RAW24; return off; }
 
-                    bool okSecond = (OFF_DATA + dibBytes <= b.Length) &&
-                        (previewLenAt20 == 0 || !((long)(previewLenAt20 + 64) < dibBytes));
-                    if (okSecond)
+                    bool fitsRaw32 = (OFF_DATA + raw32Bytes <= b.Length) &&
+                        (previewLen == 0 || !((long)(previewLen + 64) < raw32Bytes));
+                    if (fitsRaw32)
                     { kind = KIND_RAW32; return off; }
                 }
             }
@@ -475,11 +475,11 @@ namespace QualeRia
             // BI_BITFIELDS with a 40-byte header is followed by three 4-byte colour masks.
             int maskBytes    = (comp == 3 && infoSize == 40) ? 12 : 0;
 
-            int stride0  = (int)infoSize + paletteBytes + maskBytes;
+            int pixelOffset = (int)infoSize + paletteBytes + maskBytes;
             // Rows round up to whole 32-bit words, e.g. width 10 at 24bpp gives (240 + 31) / 32 *
             // 4 = 32 bytes.
-            int stride   = (width * bpp + 31) / 32 * 4;
-            long total   = (long)stride0 + (long)stride * ah;
+            int stride      = (width * bpp + 31) / 32 * 4;
+            long total      = (long)pixelOffset + (long)stride * ah;
 
             // The headers, palette and all pixel rows must fit between i and the end of the
             // buffer, and the total must be at least 64 bytes.
