@@ -127,7 +127,6 @@ namespace QualeRia
             {
                 if (string.IsNullOrEmpty(pszFilePath) || !File.Exists(pszFilePath)) return E_FAIL;
                 _filePath = pszFilePath;
-                Path.GetExtension(pszFilePath);
 
                 // FileShare.ReadWrite lets the file be opened even while another process holds it
                 // open for writing.
@@ -254,7 +253,7 @@ namespace QualeRia
         private static long EstimateNeeded(byte[] head, int got, long fileLen)
         {
             // The stream path passes MAX_READ as fileLen, so there the cap is always 64 MiB.
-            long max = Math.Min(fileLen, (long)MAX_READ);
+            long max = Math.Min(fileLen, MAX_READ);
 
             try
             {
@@ -270,7 +269,7 @@ namespace QualeRia
                     if (previewLen > 0 && previewLen < max)
                     {
                         // 38 header + length + trailer padding
-                        return Math.Min(max, (long)OFF_DATA + (long)previewLen + 0x40);
+                        return Math.Min(max, OFF_DATA + previewLen + 0x40);
                     }
                 }
             }
@@ -328,9 +327,9 @@ namespace QualeRia
                     int stride24 = (wFromHdr * 3 + 3) & ~3;
                     // Each 24bpp row is padded to 4 bytes, e.g. width 101 gives 303 rounded up to
                     // 304.
-                    long raw24Bytes = (long)stride24 * (long)hFromHdr;
+                    long raw24Bytes = (long)stride24 * hFromHdr;
                     int stride32 = wFromHdr * 4;
-                    long raw32Bytes = (long)stride32 * (long)hFromHdr;
+                    long raw32Bytes = (long)stride32 * hFromHdr;
                     uint previewLen = BitConverter.ToUInt32(b, OFF_PREVIEW_LEN);
 
                     // For 100x50 pixels raw24Bytes is 15000, so the buffer needs at least 15038
@@ -341,7 +340,7 @@ namespace QualeRia
                     { kind = KIND_RAW24; return off; }
 
                     bool fitsRaw32 = (OFF_DATA + raw32Bytes <= b.Length) &&
-                        (previewLen == 0 || !((long)(previewLen + 64) < raw32Bytes));
+                        (previewLen == 0 || previewLen + 64 >= raw32Bytes);
                     if (fitsRaw32)
                     { kind = KIND_RAW32; return off; }
                 }
@@ -479,7 +478,7 @@ namespace QualeRia
             // Rows round up to whole 32-bit words, e.g. width 10 at 24bpp gives (240 + 31) / 32 *
             // 4 = 32 bytes.
             int stride      = (width * bpp + 31) / 32 * 4;
-            long total      = (long)pixelOffset + (long)stride * ah;
+            long total      = pixelOffset + (long)stride * ah;
 
             // The headers, palette and all pixel rows must fit between i and the end of the
             // buffer, and the total must be at least 64 bytes.
@@ -494,7 +493,7 @@ namespace QualeRia
         // Wrap the raw top-down 24bpp (4-byte-aligned rows) or 32bpp pixels at
         // offset 38 into a standard BITMAPFILEHEADER/BITMAPINFOHEADER stream so
         // GDI+ accepts it.
-        private System.IO.MemoryStream BuildRawBmpStream(byte[] b, int kind)
+        private MemoryStream BuildRawBmpStream(byte[] b, int kind)
         {
             // The dimensions are read again from the header fields that FindPreviewOffset already
             // checked.
